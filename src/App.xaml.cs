@@ -422,6 +422,11 @@ namespace AlveNix
             catch (Exception e)
             {
                 _log.Info(e);
+
+                // Polling goes on after a failure, such as a controller that disconnects between
+                // the connection check and the state read.
+                _gamepadReadTask = new Task(new Action(() => { this.GamepadRead(); }));
+                _gamepadReadTask.Start();
             }
 
 
@@ -439,9 +444,17 @@ namespace AlveNix
                 var dataLengthBytes = new byte[dataLengthSize];
 
                 int read = standardInputStream.Read(dataLengthBytes, 0, 4);
-                // A read of zero bytes means standard input has closed, so the process ends
+                int more = read;
+                // The prefix may come in over several reads, so reading goes on until all four
+                // bytes are in or standard input has closed.
+                while (more > 0 && read < 4)
+                {
+                    more = standardInputStream.Read(dataLengthBytes, read, 4 - read);
+                    read += more;
+                }
+                // Fewer than four bytes means standard input has closed, so the process ends
                 // instead of spinning on an empty stream.
-                if (read == 0)
+                if (read < 4)
                 {
                     _log.Info("Exiting due to stdin read of 0");
                     this.Dispatcher.Invoke(() =>
@@ -465,25 +478,26 @@ namespace AlveNix
 
                 // Read the message that ObtaNix will pass to us, growing only with the data actually received
                 var messageBuilder = new StringBuilder();
-                // The buffer is capped at 4096 chars so that a huge prefix does not allocate up
+                // The buffer is capped at 4096 bytes so that a huge prefix does not allocate up
                 // front. A prefix of 0 gives an empty buffer, and the loop below never runs.
-                char[] buffer = new char[Math.Min(dataLength, 4096)];
-                using (var reader = new StreamReader(standardInputStream))
+                byte[] buffer = new byte[Math.Min(dataLength, 4096)];
+                // The body is read from standard input itself, so nothing buffers bytes of the next
+                // message. The decoder keeps a UTF-8 character that is split over two reads whole.
+                var decoder = Encoding.UTF8.GetDecoder();
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+                int length = 0;
+                // Reading stops at the declared length or at end of stream, whichever comes
+                // first. The length is counted in bytes, as WriteToObtaNix counts it.
+                while (length < dataLength)
                 {
-                    int length = 0;
-                    // Reading stops at the declared length or at end of stream, whichever comes
-                    // first. The length is counted in chars, not bytes.
-                    while (length < dataLength && reader.Peek() >= 0)
+                    int len = Math.Min(buffer.Length, dataLength - length);
+                    int count = standardInputStream.Read(buffer, 0, len);
+                    if (count <= 0)
                     {
-                        int len = Math.Min(buffer.Length, dataLength - length);
-                        int count = reader.Read(buffer, 0, len);
-                        if (count <= 0)
-                        {
-                            break;
-                        }
-                        messageBuilder.Append(buffer, 0, count);
-                        length += count;
+                        break;
                     }
+                    messageBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
+                    length += count;
                 }
 
                 // Deserialize and perform the messages
@@ -538,9 +552,10 @@ namespace AlveNix
         {
             // Serialize messages as JSON strings so that ObtaNix can read them - strings are easier to handle than bytes
             var messageData = JsonConvert.SerializeObject(data);
+            var messageBytes = Encoding.UTF8.GetBytes(messageData);
 
-            // The message length
-            var messageLengthBytes = messageData.Length;
+            // The message length, in the bytes of its UTF-8 body
+            var messageLengthBytes = messageBytes.Length;
 
             // Open an output stream to send input to ObtaNix
             var standardOutputStream = Console.OpenStandardOutput();
@@ -556,7 +571,7 @@ namespace AlveNix
             standardOutputStream.WriteByte((byte)((messageLengthBytes >> 24) & 0xFF));
 
             // Send the actual message
-            Console.Write(messageData);
+            standardOutputStream.Write(messageBytes, 0, messageBytes.Length);
         }
 
         /// <summary>
