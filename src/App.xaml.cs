@@ -440,21 +440,21 @@ namespace AlveNix
                 // Open stdin
                 var standardInputStream = System.Console.OpenStandardInput();
 
-                long dataLengthSize = 4L;
+                int dataLengthSize = 4;
                 var dataLengthBytes = new byte[dataLengthSize];
 
-                int read = standardInputStream.Read(dataLengthBytes, 0, 4);
+                int read = standardInputStream.Read(dataLengthBytes, 0, dataLengthSize);
                 int more = read;
                 // The prefix may come in over several reads, so reading goes on until all four
                 // bytes are in or standard input has closed.
-                while (more > 0 && read < 4)
+                while (more > 0 && read < dataLengthSize)
                 {
-                    more = standardInputStream.Read(dataLengthBytes, read, 4 - read);
+                    more = standardInputStream.Read(dataLengthBytes, read, dataLengthSize - read);
                     read += more;
                 }
                 // Fewer than four bytes means standard input has closed, so the process ends
                 // instead of spinning on an empty stream.
-                if (read < 4)
+                if (read < dataLengthSize)
                 {
                     _log.Info("Exiting due to stdin read of 0");
                     this.Dispatcher.Invoke(() =>
