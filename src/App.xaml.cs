@@ -76,7 +76,6 @@ namespace AlveNix
                 var controllerNames = new[] { "1", "2", "3", "4" };
 
                 // Bitmask -> arrayvalue conversion hack
-                String[] gpKeyNames = Enum.GetNames(typeof(GamepadButtonFlags));
                 // The numeric values of the button flags serve both as dictionary keys and as the
                 // key numbers sent in key events.
                 int[] keys = Enum.GetValues(typeof(GamepadButtonFlags)).Cast<GamepadButtonFlags>().Select(e => (int)e).ToArray();
@@ -160,7 +159,7 @@ namespace AlveNix
                                     // pressed.
                                     if (k != 0)
                                     {
-                                        if (gamepadButtonFlags.HasFlag((GamepadButtonFlags)(ushort)k)) // Key down
+                                        if (gamepadButtonFlags.HasFlag((GamepadButtonFlags)k)) // Key down
                                         {
                                             // Only transitions are reported. A button held across
                                             // many polls produces one down event and, later, one
