@@ -476,14 +476,12 @@ namespace AlveNix
                 }
 
                 // Read the message that ObtaNix will pass to us, growing only with the data actually received
-                var messageBuilder = new StringBuilder();
+                var messageStream = new MemoryStream();
                 // The buffer is capped at 4096 bytes so that a huge prefix does not allocate up
                 // front. A prefix of 0 gives an empty buffer, and the loop below never runs.
                 byte[] buffer = new byte[Math.Min(dataLength, 4096)];
                 // The body is read from standard input itself, so nothing buffers bytes of the next
-                // message. The decoder keeps a UTF-8 character that is split over two reads whole.
-                var decoder = Encoding.UTF8.GetDecoder();
-                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+                // message. It is decoded as UTF-8 once it is all in.
                 int length = 0;
                 // Reading stops at the declared length or at end of stream, whichever comes
                 // first. The length is counted in bytes, as WriteToObtaNix counts it.
@@ -495,12 +493,12 @@ namespace AlveNix
                     {
                         break;
                     }
-                    messageBuilder.Append(chars, 0, decoder.GetChars(buffer, 0, count, chars, 0));
+                    messageStream.Write(buffer, 0, count);
                     length += count;
                 }
 
                 // Deserialize and perform the messages
-                string data = messageBuilder.ToString();
+                string data = Encoding.UTF8.GetString(messageStream.ToArray());
 
                 ObtaNixReceivedMessage message = JsonConvert.DeserializeObject<ObtaNixReceivedMessage>(data);
                 _log.Debug(data);
